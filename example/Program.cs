@@ -27,10 +27,17 @@ namespace Example
                 }
                 return 0;
             }
+            if (args.Length == 8 && args[0] == "login")
+            {
+                Console.WriteLine(UBIK.Interface.Module.ActiveDirectory.LdapClient.Login(args[1], args[2], args[3], args[4], args[5], args[6], args[7]));
+                return 0;
+            }
             var executor = Executor(args);
             if (executor == null)
             {
-                Console.Error.WriteLine("usage: plugins | ldap HOST PORT ssl|plain BINDDN PASSWORD BASEDN FILTER ATTR,ATTR,... [KEYATTR]");
+                Console.Error.WriteLine("usage: plugins | ldap HOST PORT ssl|plain BINDDN PASSWORD BASEDN FILTER ATTR,ATTR,... [KEYATTR]"
+                    + " | adldap HOST PORT BINDDN PASSWORD BASEDN FILTER ATTR,ATTR,..."
+                    + " | login SERVER:PORT BASEDN BINDDN PASSWORD FILTER USERNAME USERPASSWORD");
                 return 2;
             }
             foreach (ProxyUpdateInformation update in executor.Execute())
@@ -69,6 +76,12 @@ namespace Example
                 var key = args.Length == 10 ? new[] { "PX_" + args[9].Replace("-", "_") } : new string[0];
                 var reader = new UBIK.Interface.Module.LDAP.LDAPDataReader(environment, args[4], args[5], args[1], int.Parse(args[2]), timeout, args[6], args[7], attributes, AuthType.Basic, args[3] == "ssl");
                 return Target(reader, attributes.Select(a => "PX_" + a.Replace("-", "_")), key);
+            }
+            if (args.Length == 8 && args[0] == "adldap")
+            {
+                var attributes = args[7].Split(',');
+                var reader = new UBIK.Interface.Module.ActiveDirectory.LDAPDataReader(environment, args[3], args[4], args[1], int.Parse(args[2]), timeout, args[5], args[6], attributes);
+                return Target(reader, attributes.Select(a => "PX_" + a), new[] { "PX_uid" });
             }
             return null;
         }

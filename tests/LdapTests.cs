@@ -17,6 +17,13 @@ namespace Tests
         internal const string Admin = "cn=admin,dc=example,dc=org";
         internal const string BaseDN = "dc=example,dc=org";
 
+        private static readonly string[] People =
+        {
+            "NEW True PX_cn=Alice Smith; PX_mail=alice@example.org,a.smith@example.org; PX_uid=alice",
+            "NEW True PX_cn=Bob Jones; PX_mail=bob@example.org; PX_uid=bob",
+            "NEW True PX_cn=Carol White; PX_mail=carol@example.org; PX_uid=carol",
+        };
+
         internal static InterfaceExecutionBase Ldap(string port, string mode, string password, params string[] key)
         {
             return Example.Program.Executor(new[] { "ldap", Host, port, mode, Admin, password, BaseDN, "(objectClass=inetOrgPerson)", "uid,cn,mail" }.Concat(key).ToArray());
@@ -33,12 +40,7 @@ namespace Tests
         public void ImportsEachPersonOnceByItsExternalKey()
         {
             var reader = Ldap(Port, "plain", "secret", "uid");
-            Assert.Equal(new[]
-            {
-                "NEW True PX_cn=Alice Smith; PX_mail=alice@example.org,a.smith@example.org; PX_uid=alice",
-                "NEW True PX_cn=Bob Jones; PX_mail=bob@example.org; PX_uid=bob",
-                "NEW True PX_cn=Carol White; PX_mail=carol@example.org; PX_uid=carol",
-            }, Rows(reader));
+            Assert.Equal(People, Rows(reader));
             Assert.Empty(Rows(reader));
         }
 
@@ -75,10 +77,37 @@ namespace Tests
         }
 
         [Fact]
+        public void ImportsEachPersonWithUidOnceOverLdaps()
+        {
+            var reader = Example.Program.Executor(new[] { "adldap", Host, SslPort, Admin, "secret", BaseDN, "(objectClass=person)", "uid,cn,mail" });
+            Assert.Equal(People, Rows(reader));
+            Assert.Empty(Rows(reader));
+        }
+
+        [Fact]
+        public void ReportsNothingWhenTheBatchSaveFails()
+        {
+            // Two entries have the uid carol, so the second proxy with that key is not saved.
+            Assert.Empty(Rows(Example.Program.Executor(new[] { "adldap", Host, SslPort, Admin, "secret", BaseDN, "(uid=carol)", "uid" })));
+        }
+
+        [Theory]
+        [InlineData("alice", "alicepw", true)]
+        [InlineData("alice", "wrong", false)]
+        [InlineData("alice", "", false)]
+        [InlineData("nobody", "alicepw", false)]
+        [InlineData("*", "alicepw", false)]
+        public void LoginBindsAsTheUserFound(string username, string password, bool expected)
+        {
+            Assert.Equal(expected, UBIK.Interface.Module.ActiveDirectory.LdapClient.Login($"{Host}:{SslPort}", BaseDN, Admin, "secret", "(uid={0})", username, password));
+        }
+
+        [Fact]
         public void FindsThePlugins()
         {
             var plugins = Example.Program.Plugins();
             Assert.Contains(plugins, p => (string)p["ID"] == "9E5AA2B2-4E8D-45EC-A290-F95020B66090" && (string)p["Name"] == "LDAPPlugin");
+            Assert.Contains(plugins, p => (string)p["ID"] == "480F1FE6-594A-4F49-BCCE-EE247254426E" && (string)p["Name"] == "ADPlugin");
         }
     }
 }
