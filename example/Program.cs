@@ -37,7 +37,8 @@ namespace Example
             {
                 Console.Error.WriteLine("usage: plugins | ldap HOST PORT ssl|plain BINDDN PASSWORD BASEDN FILTER ATTR,ATTR,... [KEYATTR]"
                     + " | adldap HOST PORT BINDDN PASSWORD BASEDN FILTER ATTR,ATTR,..."
-                    + " | login SERVER:PORT BASEDN BINDDN PASSWORD FILTER USERNAME USERPASSWORD");
+                    + " | login SERVER:PORT BASEDN BINDDN PASSWORD FILTER USERNAME USERPASSWORD"
+                    + " | adgroup SERVER:PORT GROUPGUID");
                 return 2;
             }
             foreach (ProxyUpdateInformation update in executor.Execute())
@@ -82,6 +83,11 @@ namespace Example
                 var attributes = args[7].Split(',');
                 var reader = new UBIK.Interface.Module.ActiveDirectory.LDAPDataReader(environment, args[3], args[4], args[1], int.Parse(args[2]), timeout, args[5], args[6], attributes);
                 return Target(reader, attributes.Select(a => "PX_" + a), new[] { "PX_uid" });
+            }
+            if (args.Length == 3 && args[0] == "adgroup")
+            {
+                var properties = new[] { "PX_AD_GUID", "PX_AD_ENABLED", "PX_DOMAINNAME", "PX_LOGINNAME", "PX_NAME", "PX_USE_DOMAIN_CREDENTIALS", "PX_NAMESPACE", "PX_MP_UA_0001", "PX_MP_UA_0002", "PX_MP_UA_0005" };
+                return Target(new UBIK.Plugin.ActiveDirectory.ADDataReader(environment, args[1], args[2]), properties, new string[0]);
             }
             return null;
         }

@@ -11,11 +11,12 @@ namespace Tests
     /// </summary>
     public class LdapTests
     {
-        internal static readonly string Host = System.Environment.GetEnvironmentVariable("LDAP_HOST");
-        internal static readonly string Port = System.Environment.GetEnvironmentVariable("LDAP_PORT");
-        internal static readonly string SslPort = System.Environment.GetEnvironmentVariable("LDAPS_PORT");
-        internal const string Admin = "cn=admin,dc=example,dc=org";
-        internal const string BaseDN = "dc=example,dc=org";
+        private static readonly string Host = System.Environment.GetEnvironmentVariable("LDAP_HOST");
+        private static readonly string Port = System.Environment.GetEnvironmentVariable("LDAP_PORT");
+        private static readonly string SslPort = System.Environment.GetEnvironmentVariable("LDAPS_PORT");
+        private const string Admin = "cn=admin,dc=example,dc=org";
+        private const string BaseDN = "dc=example,dc=org";
+        private const string Staff = "0a1b2c3d-0000-4000-8000-0000000000aa";
 
         private static readonly string[] People =
         {
@@ -24,12 +25,12 @@ namespace Tests
             "NEW True PX_cn=Carol White; PX_mail=carol@example.org; PX_uid=carol",
         };
 
-        internal static InterfaceExecutionBase Ldap(string port, string mode, string password, params string[] key)
+        private static InterfaceExecutionBase Ldap(string port, string mode, string password, params string[] key)
         {
             return Example.Program.Executor(new[] { "ldap", Host, port, mode, Admin, password, BaseDN, "(objectClass=inetOrgPerson)", "uid,cn,mail" }.Concat(key).ToArray());
         }
 
-        internal static string[] Rows(InterfaceExecutionBase executor)
+        private static string[] Rows(InterfaceExecutionBase executor)
         {
             return executor.Execute().Cast<ProxyUpdateInformation>()
                 .Select(u => $"{u.Status} {u.Successfull} {string.Join("; ", u.Proxy.Values.Select(v => $"{v.Key}={v.Value}"))}")
@@ -100,6 +101,30 @@ namespace Tests
         public void LoginBindsAsTheUserFound(string username, string password, bool expected)
         {
             Assert.Equal(expected, UBIK.Interface.Module.ActiveDirectory.LdapClient.Login($"{Host}:{SslPort}", BaseDN, Admin, "secret", "(uid={0})", username, password));
+        }
+
+        [Fact]
+        public void ImportsTheGroupsMembersOnceByTheirDirectoryGuid()
+        {
+            var reader = Example.Program.Executor(new[] { "adgroup", $"{Host}:{Port}", Staff });
+            var updates = reader.Execute().Cast<ProxyUpdateInformation>().OrderBy(u => u.Proxy.Guid).ToArray();
+            Assert.Equal(new[] { Guid.Parse("0a1b2c3d-0000-4000-8000-000000000001"), Guid.Parse("0a1b2c3d-0000-4000-8000-000000000002") }, updates.Select(u => u.Proxy.Guid));
+            Assert.All(updates, u => Assert.True(u.Status == ProxyImportStatus.NEW && u.Successfull));
+            Assert.Equal(
+                "PX_AD_ENABLED=False; PX_AD_GUID=0a1b2c3d-0000-4000-8000-000000000002; PX_DOMAINNAME=EXAMPLE; PX_LOGINNAME=bob; PX_MP_UA_0001=Bob; PX_MP_UA_0002=Jones; " +
+                "PX_MP_UA_0005=bob@example.org; PX_NAME=Bob Jones; PX_NAMESPACE=CA.PI; PX_USE_DOMAIN_CREDENTIALS=True",
+                string.Join("; ", updates[1].Proxy.Values.Select(v => $"{v.Key}={v.Value}")));
+            Assert.Equal(true, updates[0].Proxy.Values["PX_AD_ENABLED"]);
+            Assert.Equal("alice", updates[0].Proxy.Values["PX_LOGINNAME"]);
+            Assert.Empty(reader.Execute());
+        }
+
+        [Theory]
+        [InlineData("")]
+        [InlineData("127.0.0.1:1")]
+        public void WithoutADomainToReachTheGroupImportGivesNothing(string server)
+        {
+            Assert.Empty(Example.Program.Executor(new[] { "adgroup", server, Staff }).Execute());
         }
 
         [Fact]
