@@ -9,7 +9,6 @@ namespace System.DirectoryServices
     [Flags]
     public enum AuthenticationTypes
     {
-        None = 0,
         SecureSocketsLayer = 2,
     }
 
