@@ -24,7 +24,7 @@ namespace System.DirectoryServices.AccountManagement
         Guid,
     }
 
-    public class PrincipalContext
+    public class PrincipalContext : IDisposable
     {
         private readonly LdapConnection _connection;
 
@@ -46,6 +46,11 @@ namespace System.DirectoryServices.AccountManagement
         {
             var response = (SearchResponse)_connection.SendRequest(new SearchRequest(dn, filter, scope, attributes));
             return response.Entries.Count == 0 ? null : response.Entries[0];
+        }
+
+        public void Dispose()
+        {
+            _connection.Dispose();
         }
     }
 

@@ -120,11 +120,12 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("")]
-        [InlineData("127.0.0.1:1")]
-        public void WithoutADomainToReachTheGroupImportGivesNothing(string server)
+        [InlineData("", Staff)]
+        [InlineData("127.0.0.1:1", Staff)]
+        [InlineData(null, "0a1b2c3d-0000-4000-8000-0000000000ff")]
+        public void WithoutADomainOrGroupToReachTheGroupImportGivesNothing(string server, string group)
         {
-            Assert.Empty(Example.Program.Executor(new[] { "adgroup", server, Staff }).Execute());
+            Assert.Empty(Example.Program.Executor(new[] { "adgroup", server ?? $"{Host}:{Port}", group }).Execute());
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.DirectoryServices.AccountManagement;
 using System.Security.Principal;
 using UBIK.Kernel;
@@ -43,6 +44,7 @@ namespace UBIK.Plugin.ActiveDirectory
             {
                 // Creating the context contacts the domain, so an unreachable domain shows up here
                 // as false, not as an exception later.
+                this._principal_ctx?.Dispose();
                 this._principal_ctx = new PrincipalContext(this._ctx_type, this.PrincipalName);
                 return (true);
             }
@@ -70,10 +72,11 @@ namespace UBIK.Plugin.ActiveDirectory
             {
                 return (false);
             }
+            if (grp_principal == null) return (false);
 
-            // The cast to UserPrincipal means that a member of another kind, such as a nested
-            // group, throws here; this exception is not caught.
-            foreach (UserPrincipal item in grp_principal.GetMembers(recursive))
+            // Only user members are read; a member of another kind, such as a nested group or a
+            // computer, is skipped.
+            foreach (UserPrincipal item in grp_principal.GetMembers(recursive).OfType<UserPrincipal>())
             {
                 // The NT account name is expected as DOMAIN\login, for example "CORP\jdoe", split
                 // into two parts.

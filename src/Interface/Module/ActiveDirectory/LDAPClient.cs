@@ -11,7 +11,7 @@ namespace UBIK.Interface.Module.ActiveDirectory
     /// <summary>
     /// A client for one LDAP connection plus a static login check that binds as the user.
     /// </summary>
-    public class LdapClient
+    public class LdapClient : IDisposable
     {
         private LdapConnection _conn_ldap;
 
@@ -31,7 +31,20 @@ namespace UBIK.Interface.Module.ActiveDirectory
             // SSL is always on here and cannot be switched off by the caller.
             _conn_ldap.SessionOptions.SecureSocketLayer = true;
             _conn_ldap.SessionOptions.ProtocolVersion = 3;
-            _conn_ldap.Bind();
+            try
+            {
+                _conn_ldap.Bind();
+            }
+            catch
+            {
+                _conn_ldap.Dispose();
+                throw;
+            }
+        }
+
+        public void Dispose()
+        {
+            _conn_ldap.Dispose();
         }
 
         public List<Dictionary<string, string>> Search(string baseDn, string ldapFilter, string[] attributes)
@@ -116,8 +129,9 @@ namespace UBIK.Interface.Module.ActiveDirectory
 
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                UBIKKernel.LogException(100000, null, e);
             }
 
             return authenticated;

@@ -57,7 +57,7 @@ namespace UBIK.Interface.Module.ActiveDirectory
 
             try
             {
-                var ldapClient = new LdapClient(_username, _password, _url, _port, _timeout, _auth);
+                using var ldapClient = new LdapClient(_username, _password, _url, _port, _timeout, _auth);
                 var users = ldapClient.Search(_baseDN, _ldapFilter, _attributes);
 
                 UBIKKernel.LogDebugOutput(MethodBase.GetCurrentMethod(), 103001, $"Before foreach user!", this);

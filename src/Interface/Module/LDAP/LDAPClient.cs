@@ -11,7 +11,7 @@ namespace UBIK.Interface.Module.LDAP
     /// Wraps one bound LDAP connection; the constructor binds at once, so a created client is
     /// always already authenticated.
     /// </summary>
-    internal class LDAPClient
+    internal class LDAPClient : IDisposable
     {
         protected LdapConnection Connection { get; private set; }
 
@@ -38,6 +38,7 @@ namespace UBIK.Interface.Module.LDAP
                 // The failure is logged here and rethrown to the caller, so the caller sees it a
                 // second time in its own log.
                 UBIKKernel.LogException((int)LogOCodes.EXC_LDAP_CLIENT, this, e);
+                Connection?.Dispose();
                 throw e;
             }
         }
@@ -70,6 +71,11 @@ namespace UBIK.Interface.Module.LDAP
             }
 
             return result;
+        }
+
+        public void Dispose()
+        {
+            Connection.Dispose();
         }
     }
 }

@@ -72,7 +72,7 @@ namespace UBIK.Interface.Module.LDAP
             {
                 try
                 {
-                    var ldapClient = new LDAPClient(UserName, Password, URL, Port, TimeOut, Auth, SSL);
+                    using var ldapClient = new LDAPClient(UserName, Password, URL, Port, TimeOut, Auth, SSL);
                     var users = ldapClient.Search(BaseDN, LDAPFilter, Attributes);
 
                     foreach (var user in users)
