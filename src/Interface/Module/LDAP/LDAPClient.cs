@@ -37,7 +37,7 @@ namespace UBIK.Interface.Module.LDAP
             {
                 // The failure is logged here and rethrown to the caller, so the caller sees it a
                 // second time in its own log.
-                UBIKKernel.LogException(LogOCodes.EXC_LDAP_CLIENT, this, e);
+                UBIKKernel.LogException(LogCodes.EXC_LDAP_CLIENT, this, e);
                 Connection?.Dispose();
                 throw e;
             }
@@ -58,7 +58,7 @@ namespace UBIK.Interface.Module.LDAP
                     // so the caller must handle users with no keys.
                     if (entry.Attributes == null || entry.Attributes.Count < 1)
                     {
-                        UBIKKernel.LogDebugOutput(MethodBase.GetCurrentMethod(), LogOCodes.DBG_LDAP_CLIENT, $"No attributes for ldap user: {entry.DistinguishedName}", this);
+                        UBIKKernel.LogDebugOutput(MethodBase.GetCurrentMethod(), LogCodes.DBG_LDAP_CLIENT, $"No attributes for ldap user: {entry.DistinguishedName}", this);
                     }
                     else if (entry.Attributes.Contains(attribute))
                     {

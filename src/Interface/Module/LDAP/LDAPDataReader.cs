@@ -98,7 +98,7 @@ namespace UBIK.Interface.Module.LDAP
                 }
                 catch (Exception e)
                 {
-                    UBIKKernel.LogException(LogOCodes.EXC_LDAP_CLIENT, this, e);
+                    UBIKKernel.LogException(LogCodes.EXC_LDAP_CLIENT, this, e);
                 }
             }
 
@@ -162,13 +162,13 @@ namespace UBIK.Interface.Module.LDAP
             // A user whose key attribute was not returned by the search is skipped.
             if (!data.ContainsKey(extKey))
             {
-                UBIKKernel.LogDebugOutput(MethodBase.GetCurrentMethod(), LogOCodes.DBG_LDAP_NO_CN, $"No CN!", this);
+                UBIKKernel.LogDebugOutput(MethodBase.GetCurrentMethod(), LogCodes.DBG_LDAP_NO_CN, $"No CN!", this);
                 return null;
             }
             ProxyManager proxyManager = Environment.GetProxyManager();
             if (proxyManager == null)
             {
-                UBIKKernel.LogDebugOutput(MethodBase.GetCurrentMethod(), LogOCodes.DBG_LDAP_NO_PROXY_MNG, $"ProxyManager is null!", this);
+                UBIKKernel.LogDebugOutput(MethodBase.GetCurrentMethod(), LogCodes.DBG_LDAP_NO_PROXY_MNG, $"ProxyManager is null!", this);
                 return null;
             }
             Proxy proxy = proxyManager.FindOrPrepareProxy(metaProxy, new IExternalPrimaryKey[] { GetExternalPrimaryKey(extKey, data[extKey]) });
@@ -179,13 +179,13 @@ namespace UBIK.Interface.Module.LDAP
                 {
                     if (!proxy.TrySetImportValue<string>(GetPropertyName(d.Key), d.Value, ts))
                     {
-                        UBIKKernel.LogWarning(MethodBase.GetCurrentMethod(), LogOCodes.WRN_LDAP_PROPERTY, this, $"Failed to set import value {d.Key}");
+                        UBIKKernel.LogWarning(MethodBase.GetCurrentMethod(), LogCodes.WRN_LDAP_PROPERTY, this, $"Failed to set import value {d.Key}");
                     }
                 }
             }
             else
             {
-                UBIKKernel.LogWarning(MethodBase.GetCurrentMethod(), LogOCodes.WRN_PROXY_NULL, this, $"Proxy is null!");
+                UBIKKernel.LogWarning(MethodBase.GetCurrentMethod(), LogCodes.WRN_PROXY_NULL, this, $"Proxy is null!");
             }
 
             return proxy;

@@ -3,7 +3,7 @@ namespace UBIK.Interface.Module.LDAP
     /// <summary>
     /// Log codes of the LDAP module; they are kept in the 300000 range.
     /// </summary>
-    public static class LogOCodes
+    public static class LogCodes
     {
         public const int EXC_LDAP_CLIENT = 300001;
         public const int DBG_LDAP_CLIENT = 300101;
