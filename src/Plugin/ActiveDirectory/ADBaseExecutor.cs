@@ -55,8 +55,8 @@ namespace UBIK.Plugin.ActiveDirectory
         }
 
         /// <summary>
-        /// Returns false for the whole group as soon as one member cannot be mapped, discarding
-        /// members already collected from the list's meaning.
+        /// Returns false for the whole group as soon as one member cannot be mapped; the members
+        /// collected before it stay in retData.
         /// </summary>
         internal bool TryGetADUsersByGroupGuid(string groupGuid, out List<ADUser> retData, bool recursive = false)
         {
